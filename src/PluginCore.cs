@@ -445,6 +445,7 @@ namespace Screenr {
         }
         choMethod.Selected = pluginSettings.method;
         choFiletype.Selected = pluginSettings.filetype;
+        chkExplorationMarkers.Checked = pluginSettings.chkExplorationMarkers;
         // The combo shows no selection when the saved delay is not one of STOPMOTION_DELAYS, for
         // example the clamped 5 s minimum.
         choStopMotionDelay.Selected = -1;
