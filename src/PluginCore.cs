@@ -243,7 +243,7 @@ namespace Screenr {
       this.nbkMain = ((MyClasses.MetaViewWrappers.INotebook)(View["nbkMain"]));
       chkExplorationMarkers.Change += new EventHandler(chkExplorationMarkers_Change);
       btnTest.Hit += new EventHandler(onBtnTestClick);
-      btnSaveSettings.Hit += new EventHandler(onBtnSaveSettingstClick);
+      btnSaveSettings.Hit += new EventHandler(onBtnSaveSettingsClick);
       choDelay.Change += new EventHandler(onChoDelayChange);
       choMethod.Change += new EventHandler(onChoMethodChange);
       choFiletype.Change += new EventHandler(onChoFiletypeChange);
@@ -297,7 +297,7 @@ namespace Screenr {
         ErrorLogging.LogError(errorLogFile, ex);
       }
     }
-    void onBtnSaveSettingstClick(object sender, EventArgs args) {
+    void onBtnSaveSettingsClick(object sender, EventArgs args) {
       try {
         saveSettings();
         // Re-applying after saving re-clamps the values and syncs the controls with the settings.
