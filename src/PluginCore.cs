@@ -249,7 +249,7 @@ namespace Screenr {
       choFiletype.Change += new EventHandler(onChoFiletypeChange);
       edtStopMotionFolder.End += new EventHandler(onEdtStopMotionFolderEnd);
       choStopMotionDelay.Change += new EventHandler(onChoStopMotionDelayChange);
-      chkStopMotionRun.Change += new EventHandler(onChoStopMotionRunChange);
+      chkStopMotionRun.Change += new EventHandler(onChkStopMotionRunChange);
     }
 
     private void ViewDestroy() {
@@ -361,7 +361,7 @@ namespace Screenr {
         ErrorLogging.LogError(errorLogFile, ex);
       }
     }
-    void onChoStopMotionRunChange(object sender, EventArgs args) {
+    void onChkStopMotionRunChange(object sender, EventArgs args) {
       try {
         if (chkStopMotionRun.Checked) {
           if (stopMotionTimer == null || !stopMotionTimer.Enabled) {
