@@ -500,7 +500,6 @@ namespace Screenr {
         }
         else {
           string aug, skill;
-          WorldObject portal;
           string filename;
           if (augRegex.IsMatch(chatMessage)) {
             aug = augRegex.Match(chatMessage).Result("${aug}");
@@ -519,8 +518,7 @@ namespace Screenr {
             try {
               // Coordinates are best effort. If the lookup fails, the timestamp set above stays as
               // the file name.
-              portal = Core.WorldFilter[Core.CharacterFilter.Id];
-              filename = portal.Coordinates().ToString().Replace(',', ' ');
+              filename = Core.WorldFilter[Core.CharacterFilter.Id].Coordinates().ToString().Replace(',', ' ');
             }
             catch (Exception) {
               // nevermind..
