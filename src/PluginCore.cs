@@ -691,7 +691,7 @@ namespace Screenr {
       if (stopMotionState.count < 1000) {
         // Free disk space is checked only on every tenth shot (10, 20, ...), so up to nine shots
         // can be written after space drops below the limit.
-        if ((float)stopMotionState.count % 10 == 0) {
+        if (stopMotionState.count % 10 == 0) {
           doStop = !diskCapacityOK();
         }
       }
