@@ -431,7 +431,7 @@ namespace Screenr {
         if (pluginSettings.delay < DELAY_FAST / 2) { pluginSettings.delay = DELAY_FAST / 2; }
         if (pluginSettings.method != METHOD_WIN32) { pluginSettings.method = METHOD_DX; }
         if (pluginSettings.filetype != IDX_FILETYPE_PNG) { pluginSettings.filetype = IDX_FILETYPE_JPEG; }
-        if (pluginSettings.stopMotionDelay < STOPMOTION_DELAYS[0] / 2) { pluginSettings.stopMotionDelay = STOPMOTION_DELAYS[0] / 2; }
+        if (pluginSettings.stopMotionDelay < STOPMOTION_MINDELAY) { pluginSettings.stopMotionDelay = STOPMOTION_MINDELAY; }
         pluginSettings.stopMotionFolder = CLEANFOLDERNAME.Replace(pluginSettings.stopMotionFolder, "");
         // defaults
         if (pluginSettings.delay == DELAY_FAST) {
