@@ -664,7 +664,7 @@ namespace Screenr {
       stopMotionState.count = 1;
       // The folder gets the date part of dateTimeFormat (the text before '-', e.g. "yyyyMMdd"), so
       // runs on the same day with the same name share a folder.
-      stopMotionState.folder = (this.imageFolder + "\\" + pluginSettings.stopMotionFolder + "-" + DateTime.Now.ToString(dateTimeFormat.Split(new char[] { '-' })[0]));
+      stopMotionState.folder = (this.imageFolder + PluginCore.DIR_SEP + pluginSettings.stopMotionFolder + "-" + DateTime.Now.ToString(dateTimeFormat.Split(new char[] { '-' })[0]));
       stopMotionState.reason = pluginSettings.stopMotionFolder;
     }
     /// <summary>
