@@ -64,7 +64,10 @@ namespace Decal.Adapter {
     }
 
     public void Move(double northSouth, double eastWest) { character.Position = new CoordsObject(northSouth, eastWest); }
-    public void Chat(string text, int color) { core.RaiseChat(text, color); }
+    public void Chat(string text, int color) {
+      Wait(0); // the client shows where the character is before the line arrives
+      core.RaiseChat(text, color);
+    }
     public void Logoff() { core.CharacterFilter.RaiseLogoff(); }
     public void Click(string control) { ((PushButton)View[control]).Raise(); }
 
